@@ -628,7 +628,6 @@ namespace Xceed.Utils.Streams
         // we will overwrite data we need to keep
 
         int keepByteCount = checked( bytesSkipped - ( m_slidingWindowLength - m_slidingWindowFillCount ) );
-        keepByteCount = Math.Min( keepByteCount, m_slidingWindowFillCount );
 
         int newLockIndex = checked( m_lockedWindowIndex - keepByteCount );
 

@@ -331,10 +331,11 @@ namespace Xceed.Utils.Streams
           {
             // On a mismatch, the scan steps back to one byte past where the partial match began,
             // so overlapping starts are retried. This step-back is only valid within the current
-            // buffer, so it is clamped at 0.
+            // buffer, so when the partial match began in an earlier read, the retry starts at
+            // index 0 of the current read.
             bufferIndex = checked( bufferIndex - matchingBytes );
-            if( bufferIndex < 0 )
-              bufferIndex = 0;
+            if( bufferIndex < -1 )
+              bufferIndex = -1;
 
             matchingBytes = 0;
           }
@@ -362,7 +363,6 @@ namespace Xceed.Utils.Streams
     protected virtual bool FindImpl( out int valueIndexFound, params byte[][] values )
     { 
       int bytesRead;
-      int offsetFromBeginning = 0;
       byte[] buffer = new byte[ this.BufferSize ];
 
       int valuesCount = values.Length;      
@@ -399,7 +399,7 @@ namespace Xceed.Utils.Streams
             {
               // Found match, seek back to it. Set file pointer.
               
-              int seek = offsetFromBeginning + (bytesRead - matchingByteIndex) ;
+              int seek = bytesRead - matchingByteIndex;
               if( seek != 0 )
                 m_stream.Seek( checked( 0 - seek), SeekOrigin.Current );
 
@@ -409,8 +409,6 @@ namespace Xceed.Utils.Streams
             }
           }
         }
-
-        offsetFromBeginning += bytesRead;
       }
 
       return false;
@@ -499,6 +497,8 @@ namespace Xceed.Utils.Streams
         {
           return false;
         }
+
+        secondPass = true;
 
         if( buffer.Length != secondaryRange )
         {
