@@ -427,11 +427,13 @@ namespace Xceed.Utils.Streams
         return;
       }
 
-      // Seek in underlying stream
+      // Seek in underlying stream, reading until the offset is covered or the data ends.
       int bytesToSeek = checked( (int)offset );
       byte[] scrap = new byte[ bytesToSeek ];
+      int bytesRead;
 
-      this.Read( scrap, 0, bytesToSeek );
+      while( ( bytesToSeek > 0 ) && ( ( bytesRead = this.Read( scrap, 0, bytesToSeek ) ) > 0 ) )
+        bytesToSeek = checked( bytesToSeek - bytesRead );
     }
 
     ///<summary>
@@ -556,8 +558,8 @@ namespace Xceed.Utils.Streams
     public override long Seek( long offset, SeekOrigin origin )
     {
       CheckIfDisposed();
-      // Only relative seeks go through the window. Begin and End seek the inner stream directly
-      // and leave the window and handles unchanged.
+      // Only relative seeks go through the window. Begin and End seek the inner stream directly,
+      // drop the window's unread bytes and leave the handles unchanged.
       if( origin == SeekOrigin.Current )
       {
         this.SeekFromCurrentPosition( offset );
@@ -565,7 +567,10 @@ namespace Xceed.Utils.Streams
         return this.Position;
       }
 
-      return m_innerStream.Seek( offset, origin );
+      long position = m_innerStream.Seek( offset, origin );
+      m_slidingWindowFillCount = m_slidingWindowCurrentIndex;
+
+      return position;
     }
 
     ///<summary>

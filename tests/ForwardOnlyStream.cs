@@ -9,7 +9,8 @@ using System.IO;
 namespace Streams.Tests
 {
   ///<summary>
-  ///A memory stream that cannot seek, as a network or pipe stream would be.
+  ///A memory stream that cannot seek and returns at most four bytes a read, as a network or pipe
+  ///stream would.
   ///</summary>
   internal class ForwardOnlyStream : MemoryStream
   {
@@ -24,6 +25,11 @@ namespace Streams.Tests
       {
         return false;
       }
+    }
+
+    public override int Read( byte[] buffer, int offset, int count )
+    {
+      return base.Read( buffer, offset, Math.Min( count, 4 ) );
     }
 
     public override long Seek( long offset, SeekOrigin origin )

@@ -32,6 +32,17 @@ namespace Streams.Tests
       window.SeekFromCurrentPosition( -16L );
       Assert.Equal( 12, window.ReadByte() );
       Assert.Throws<ArgumentOutOfRangeException>( () => window.SeekFromCurrentPosition( -2L ) );
+
+      // An absolute seek drops the bytes still unread in the window.
+      Assert.Equal( 50, window.Seek( 50, SeekOrigin.Begin ) );
+      Assert.Equal( 50, window.Position );
+      Assert.Equal( 50, window.ReadByte() );
+
+      // A seek forward goes on reading while the inner stream returns a few bytes a call.
+      SlidingWindowStream forwardOnly = new SlidingWindowStream( new ForwardOnlyStream( Data ), 16 );
+      forwardOnly.SeekFromCurrentPosition( 10L );
+      Assert.Equal( 10, forwardOnly.Position );
+      Assert.Equal( 10, forwardOnly.ReadByte() );
     }
 
     [Fact]
