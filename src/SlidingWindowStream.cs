@@ -622,29 +622,29 @@ namespace Xceed.Utils.Streams
         */
 
       // Any bytes in the sliding window?
-      int bytesSkipped = this.CopyFromSlidingWindow( buffer, ref offset, ref count, ref bytesExported );
+      int bytesToRead = this.CopyFromSlidingWindow( buffer, ref offset, ref count, ref bytesExported );
 
       // When locked and the next fill would overflow the window, the lock index moves down by the
       // number of bytes about to be shifted out. If it would fall below 0, the read is shortened
       // so the locked bytes survive.
-      if( ( m_lockedWindowIndex != -1 ) && ( ( checked( m_slidingWindowFillCount + bytesSkipped ) ) > m_slidingWindowLength ) )
+      if( ( m_lockedWindowIndex != -1 ) && ( ( checked( m_slidingWindowFillCount + bytesToRead ) ) > m_slidingWindowLength ) )
       {
         // We need to move the locked window index because
         // we will overwrite data we need to keep
 
-        int keepByteCount = checked( bytesSkipped - ( m_slidingWindowLength - m_slidingWindowFillCount ) );
+        int shiftedByteCount = checked( bytesToRead - ( m_slidingWindowLength - m_slidingWindowFillCount ) );
 
-        int newLockIndex = checked( m_lockedWindowIndex - keepByteCount );
+        int newLockIndex = checked( m_lockedWindowIndex - shiftedByteCount );
 
         if( newLockIndex < 0 )
         {
           // The current window index is larger than the buffer size.
           // Therefore, we can use the exceeding amount of space as the newLockIndex.
 
-          bytesSkipped = checked( m_slidingWindowLength - m_slidingWindowFillCount );
+          bytesToRead = checked( m_slidingWindowLength - m_slidingWindowFillCount );
           // The read is limited to free space plus the locked offset, so exactly the bytes before
           // the lock are shifted out and the lock ends at 0.
-          bytesSkipped = checked( bytesSkipped + m_lockedWindowIndex );
+          bytesToRead = checked( bytesToRead + m_lockedWindowIndex );
 
           newLockIndex = 0;
         }
@@ -652,11 +652,11 @@ namespace Xceed.Utils.Streams
         m_lockedWindowIndex = newLockIndex;
       }
 
-      if( bytesSkipped > 0 )
+      if( bytesToRead > 0 )
       {
         // Reads straight into the caller's buffer, then copies those bytes into the window, so
         // buffered data can be replayed later by seeking back.
-        int bytesRead = m_innerStream.Read( buffer, offset, bytesSkipped );
+        int bytesRead = m_innerStream.Read( buffer, offset, bytesToRead );
         bytesExported = checked( bytesExported + bytesRead );
 
         this.FillSlidingWindow( bytesRead, buffer, offset );
@@ -714,8 +714,8 @@ namespace Xceed.Utils.Streams
          Move the sliding window, bump the fill count with the number of new data bytes,
          if it exceeds the buffer, it has been truncated. 
          */
-        int keepByteCount = checked( newBytes - ( m_slidingWindowLength - m_slidingWindowFillCount ) );
-        keepByteCount = Math.Min( keepByteCount, m_slidingWindowFillCount );
+        int shiftedByteCount = checked( newBytes - ( m_slidingWindowLength - m_slidingWindowFillCount ) );
+        shiftedByteCount = Math.Min( shiftedByteCount, m_slidingWindowFillCount );
 
         // Handle bytes required to be flushed prior to newBytes.
         int discardedDataStreamFlushCount;
@@ -731,9 +731,9 @@ namespace Xceed.Utils.Streams
           previousDiscardedDataStartingIndex = m_discardedDataStartingIndex;
           // Among the old bytes shifted out, only those at or past the discarded-data index are
           // written out. The index then moves down with the shift.
-          discardedDataStreamFlushCount = Math.Max( checked( keepByteCount - previousDiscardedDataStartingIndex ), 0 );
+          discardedDataStreamFlushCount = Math.Max( checked( shiftedByteCount - previousDiscardedDataStartingIndex ), 0 );
 
-          m_discardedDataStartingIndex = Math.Max( checked( m_discardedDataStartingIndex - keepByteCount ), 0 );
+          m_discardedDataStartingIndex = Math.Max( checked( m_discardedDataStartingIndex - shiftedByteCount ), 0 );
         }
 
         // Old bytes are written before the new overflow bytes so the discarded data stream keeps
@@ -742,10 +742,10 @@ namespace Xceed.Utils.Streams
         m_discardedDataStream.Write( buffer, offset, discardedDataStreamBytes );
 
         // Move the buffer in place and copy the new bytes.
-        if( keepByteCount > 0 )
-          Buffer.BlockCopy( m_slidingWindow, keepByteCount, m_slidingWindow, 0, checked( m_slidingWindowLength - keepByteCount ) );
+        if( shiftedByteCount > 0 )
+          Buffer.BlockCopy( m_slidingWindow, shiftedByteCount, m_slidingWindow, 0, checked( m_slidingWindowLength - shiftedByteCount ) );
 
-        int newBytesIndex = checked( m_slidingWindowFillCount - keepByteCount );
+        int newBytesIndex = checked( m_slidingWindowFillCount - shiftedByteCount );
 
         newBytes = Math.Min( newBytes, m_slidingWindowLength );
 
