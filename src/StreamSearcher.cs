@@ -367,31 +367,31 @@ namespace Xceed.Utils.Streams
 
       int valuesCount = values.Length;      
       int[] matchingBytesPerValue = new int[ valuesCount ];
-      int matchingByteIndex = 0;
+      int bufferIndex = 0;
       valueIndexFound = -1;
 
       while( ( bytesRead = m_stream.Read( buffer, 0, buffer.Length ) ) > 0 )
       {
-        matchingByteIndex = 0;
+        bufferIndex = 0;
 
-        while( matchingByteIndex < bytesRead )
+        while( bufferIndex < bytesRead )
         {
           for( int valueIndex = 0; valueIndex < valuesCount; valueIndex++ )
           {
-            if( buffer[ matchingByteIndex ] == values[ valueIndex ][ matchingBytesPerValue[ valueIndex ] ] )
+            if( buffer[ bufferIndex ] == values[ valueIndex ][ matchingBytesPerValue[ valueIndex ] ] )
             {
               ++matchingBytesPerValue[ valueIndex ];
             }
             else if( matchingBytesPerValue[ valueIndex ] > 0 )
             {
-              if( buffer[ matchingByteIndex ] == values[ valueIndex ][ 0 ] )
+              if( buffer[ bufferIndex ] == values[ valueIndex ][ 0 ] )
                 matchingBytesPerValue[ valueIndex ] = 1;
               else
                 matchingBytesPerValue[ valueIndex ] = 0;
             }
           }
 
-          ++matchingByteIndex;
+          ++bufferIndex;
 
           for( int valueIndex = 0; valueIndex < valuesCount; valueIndex++ )
           {
@@ -399,7 +399,7 @@ namespace Xceed.Utils.Streams
             {
               // Found match, seek back to it. Set file pointer.
               
-              int seek = bytesRead - matchingByteIndex;
+              int seek = bytesRead - bufferIndex;
               if( seek != 0 )
                 m_stream.Seek( checked( 0 - seek), SeekOrigin.Current );
 
