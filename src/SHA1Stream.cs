@@ -97,8 +97,7 @@ namespace Xceed.Utils.Streams
     public byte[] ComputeFinalHash()
     {
       m_hmacSha1.TransformFinalBlock( new byte[ 0 ], 0, 0 );
-      byte[] finalHashValue = m_hmacSha1.Hash;
-      return finalHashValue;
+      return m_hmacSha1.Hash;
     }
 
     public override void Flush()

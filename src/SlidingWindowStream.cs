@@ -106,7 +106,6 @@ namespace Xceed.Utils.Streams
         m_discardedDataStream = null;
         m_innerStream = null;
         m_slidingWindow = null;
-        m_discardedDataStream = null;
 
         if( m_relativePositions != null )
           m_relativePositions.Clear();
@@ -413,16 +412,12 @@ namespace Xceed.Utils.Streams
       if( newOffset < 0 )
         throw new ArgumentOutOfRangeException( "offset" );
 
-      int newWindowIndex;
-
       // Any target still inside the filled window is reached by moving the index only, and every
       // handle is adjusted by the same offset.
       if( newOffset < m_slidingWindowFillCount )
       {
         // Seek in sliding window
-        newWindowIndex = checked( (int)newOffset );
-
-        m_slidingWindowCurrentIndex = newWindowIndex;
+        m_slidingWindowCurrentIndex = checked( (int)newOffset );
         UpdateStreamPositions( offset );
         return;
       }
@@ -529,8 +524,7 @@ namespace Xceed.Utils.Streams
           // inner stream but not yet handed out. For example, inner position 500, fill 100 and
           // index 60 give 460.
           int numOutstandingBytes = checked( m_slidingWindowFillCount - m_slidingWindowCurrentIndex );
-          long position = checked( m_innerStream.Position - numOutstandingBytes );
-          return position;
+          return checked( m_innerStream.Position - numOutstandingBytes );
         }
       }
 

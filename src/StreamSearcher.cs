@@ -445,7 +445,7 @@ namespace Xceed.Utils.Streams
         // Never reads before offset 0. For example, position 300 with a 1024 buffer reads only 300
         // bytes.
         int readCount = (int)Math.Min( streamPosition, buffer.Length );
-        m_stream.Seek( (long)checked( 0 - readCount ), SeekOrigin.Current );
+        m_stream.Seek( checked( 0 - readCount ), SeekOrigin.Current );
 
         if( ( bytesRead = m_stream.Read( buffer, 0, readCount ) ) > 0 )
         {
@@ -482,7 +482,7 @@ namespace Xceed.Utils.Streams
         }
 
         // Back off to avoid the overlapping zone.
-        m_stream.Seek( (long)checked( 0 - readCount ), SeekOrigin.Current );
+        m_stream.Seek( checked( 0 - readCount ), SeekOrigin.Current );
 
         // A secondary range of zero or less means only the first block is searched.
         if( secondaryRange <= 0 )
